@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class BridgeEnvelope
+{
+    public string type;
+    public BridgePayload payload;
+}

@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class LogEntry
+{
+    public string type;
+    public string text;
+}

@@ -1,0 +1,8 @@
+using System;
+
+[Serializable]
+public class ProcedureData
+{
+    public string currentPhase;
+    public string expectedCall;
+}
