@@ -357,6 +357,11 @@ public class MissionControlMod : MonoBehaviour
         GUILayout.Space(8);
         GUILayout.BeginVertical(GUILayout.Width(150f));
         GUILayout.Space(5);
+        StatusLight("PILOT", _lPilot, new Color(0.29f, 0.87f, 0.50f));
+        StatusLight("CAPCOM", _lCapcom, new Color(0.38f, 0.65f, 0.98f));
+        StatusLight("VERIFY", _lVerify, new Color(0.98f, 0.88f, 0.27f));
+        StatusLight("ALERT", _lAlert, new Color(0.97f, 0.53f, 0.53f));
+        GUILayout.Space(10);
 
         if (!string.IsNullOrEmpty(_destination))
         {

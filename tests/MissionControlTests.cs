@@ -27,6 +27,7 @@ public class MissionControlTests : IDisposable
         _server.Start();
         FlightGlobals.ActiveVessel = new Vessel { vesselName = "Kerbal X" };
         _scene = new FlightScene(typeof(MissionControlMod).Assembly);
+        See("● MISSION CONTROL OFFLINE");
     }
 
     public void Dispose()
@@ -36,6 +37,7 @@ public class MissionControlTests : IDisposable
     }
 
     void Send(string json) => _server.WebSocketServices["/"].Sessions.Broadcast(json);
+    void LiveState(string payload) => Send("{\"type\":\"live_state\",\"payload\":{" + payload + "}}");
 
     // Runs frames of dt seconds until the window shows text, for five seconds at most.
     void See(string text, float dt = 0.05f)
@@ -55,5 +57,14 @@ public class MissionControlTests : IDisposable
         _server.Stop();
         See("● DISCONNECTED  |  Kerbal X");
         See("Bridge disconnected.");
+    }
+
+    [Fact]
+    public void DrawsTheStatusLightsAsSent()
+    {
+        LiveState("\"lights\":{\"pilot\":true,\"capcom\":false,\"verify\":true,\"alert\":false}");
+        See("*PILOT*\nCAPCOM\n*VERIFY*\nALERT\n");
+        LiveState("\"lights\":{\"pilot\":false,\"capcom\":false,\"verify\":false,\"alert\":false}");
+        See("PILOT\nCAPCOM\nVERIFY\nALERT\n");
     }
 }

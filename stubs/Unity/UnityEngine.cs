@@ -154,7 +154,9 @@ namespace UnityEngine
         static void Draw(string text) { if (text.Length > 0) GUI.screen.Add(text); }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Draw(text);
         public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Draw(content.text);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => Draw(text);
+        // A bold box, such as a status light that is on, is drawn as *text*.
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) =>
+            Draw(style.fontStyle == FontStyle.Bold ? "*" + text + "*" : text);
         public static bool Button(string text, params GUILayoutOption[] options) => Button(text, GUI.skin.button, options);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { Draw(text); return GUI.clicked == text; }
         public static string TextField(string text, params GUILayoutOption[] options) => GUI.typed ?? text;
