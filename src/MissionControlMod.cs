@@ -236,7 +236,7 @@ public class MissionControlMod : MonoBehaviour
             _lVerify = ExtractJsonBool(json, "verify");
             _lAlert = ExtractJsonBool(json, "alert");
 
-            // ── Log — full frames append every entry, other frames are deduped against _logSeen ──────────
+            // ── Log — entries of full and other frames alike are deduped against _logSeen ──────────
             int logIdx = json.IndexOf("\"log_tail\"");
             bool fullFrame = logIdx >= 0;
             string logSlice = fullFrame ? json.Substring(logIdx) : json;
@@ -253,7 +253,7 @@ public class MissionControlMod : MonoBehaviour
                     @"\\u([0-9a-fA-F]{4})",
                     match => ((char)System.Convert.ToInt32(match.Groups[1].Value, 16)).ToString());
                 string key = m.Groups[1].Value + "|" + cleanText;
-                if (fullFrame || !_logSeen.Contains(key))
+                if (!_logSeen.Contains(key))
                 {
                     _log.Add(new LogEntry { type = m.Groups[1].Value, text = cleanText });
                     _logSeen.Add(key);

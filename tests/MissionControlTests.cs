@@ -146,13 +146,13 @@ public class MissionControlTests : IDisposable
     }
 
     [Fact]
-    public void DeduplicatesOrdinaryFramesAndAppendsFullFramesWhole()
+    public void DeduplicatesOrdinaryAndFullFrames()
     {
         LiveState("\"log\":[{\"type\":\"CAPCOM\",\"text\":\"One\"}]");
         LiveState("\"log\":[{\"type\":\"CAPCOM\",\"text\":\"One\"},{\"type\":\"PILOT\",\"text\":\"Two\"}]");
         Send("{\"type\":\"telemetry\",\"payload\":{\"procedure\":{\"currentPhase\":\"IGNORED\"},\"log\":[{\"type\":\"CAPCOM\",\"text\":\"Three\"}]}}");
-        LiveState("\"log_tail\":[{\"type\":\"CAPCOM\",\"text\":\"One\"}]");
-        See("[00:02]</color> <color=#60A5F9>[CAPCOM] One</color>\nPILOT REPORT");
+        LiveState("\"log_tail\":[{\"type\":\"CAPCOM\",\"text\":\"One\"},{\"type\":\"CAPCOM\",\"text\":\"Four\"}]");
+        See("[00:02]</color> <color=#60A5F9>[CAPCOM] Four</color>\nPILOT REPORT");
         Assert.Contains("[00:00]</color> <color=#60A5F9>[CAPCOM] One</color>\n<color=#FFFFFF>[00:01]</color> <color=#49DD7F>[PILOT] Two", _screen);
         Assert.DoesNotContain("IGNORED", _screen);
         Assert.DoesNotContain("Three", _screen);
